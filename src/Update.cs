@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Cache;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
@@ -217,7 +218,7 @@ internal static class UpdateTests
         if (!pass) { throw new Exception(name); }
     }
 
-    private static void Reject(Action action, string name)
+    internal static void Reject(Action action, string name)
     {
         try { action(); }
         catch (InvalidDataException) { return; }
@@ -266,4 +267,13 @@ internal static class UpdateTests
             using (MemoryStream stream = new MemoryStream(new byte[65537])) { UpdateChecker.ReadManifest(stream); }
         }, "manifest size");
     }
+}
+
+[DataContract]
+internal sealed class UpdateRelease
+{
+    [DataMember(Name = "version", Order = 0)] public string Version;
+    [DataMember(Name = "downloadUrl", Order = 1)] public string DownloadUrl;
+    [DataMember(Name = "releaseNotesUrl", Order = 2)] public string ReleaseNotesUrl;
+    [DataMember(Name = "sha256", Order = 3)] public string Sha256;
 }
