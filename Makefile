@@ -14,12 +14,12 @@ deps:
 	@missing=""; for p in mono-complete xvfb xauth libgdiplus; do dpkg -s $$p >/dev/null 2>&1 || missing="$$missing $$p"; done; \
 	if [ -n "$$missing" ]; then apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $$missing; fi
 
-stubs/bin/Processing.NDI.Lib.x64.dll: stubs/ndi/ndi.c
+stubs/bin/Processing.NDI.Lib.x64.dll: stubs/ndi/ndi.c stubs/ndi/ndi.h
 	mkdir -p stubs/bin
 	gcc $(CFLAGS) -shared -fPIC -fvisibility=hidden -Wl,-soname,Processing.NDI.Lib.x64.dll -o $@ $< -lpthread
 
-stubs/bin/ndi-tool: stubs/ndi/ndi-tool.c stubs/bin/Processing.NDI.Lib.x64.dll
-	gcc $(CFLAGS) -o $@ $^ -Wl,-rpath,'$$ORIGIN' -lm
+stubs/bin/ndi-tool: stubs/ndi/ndi-tool.c stubs/ndi/ndi.h stubs/bin/Processing.NDI.Lib.x64.dll
+	gcc $(CFLAGS) -o $@ $< stubs/bin/Processing.NDI.Lib.x64.dll -Wl,-rpath,'$$ORIGIN' -lm
 
 stubs/bin/libkernel32.so: stubs/kernel32/kernel32.c
 	mkdir -p stubs/bin

@@ -8,8 +8,6 @@
 #include <fcntl.h>
 #include <limits.h>
 #include <signal.h>
-#include <stdbool.h>
-#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -22,18 +20,7 @@
 #define MAXV (3840 * 2160 * 4)
 #define RING 96000
 
-typedef struct { const char *p_ndi_name, *p_url_address; } source_t;
-typedef struct { bool show_local_sources; const char *p_groups, *p_extra_ips; } find_create_t;
-typedef struct { source_t source_to_connect_to; int color_format, bandwidth; bool allow_video_fields; const char *p_ndi_recv_name; } recv_create_t;
-typedef struct { const char *p_ndi_name, *p_groups; bool clock_video, clock_audio; } send_create_t;
-typedef struct {
-	int xres, yres, FourCC, frame_rate_N, frame_rate_D; float picture_aspect_ratio; int frame_format_type;
-	int64_t timecode; uint8_t *p_data; int line_stride_in_bytes; const char *p_metadata; int64_t timestamp;
-} video_t;
-typedef struct {
-	int sample_rate, no_channels, no_samples; int64_t timecode; float *p_data;
-	int channel_stride_in_bytes; const char *p_metadata; int64_t timestamp;
-} audio_t;
+#include "ndi.h"
 
 typedef struct {                 /* the shared file; p_data in v is unused */
 	char name[256];
