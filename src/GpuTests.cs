@@ -68,7 +68,7 @@ static class GpuTests
         }
         catch (Exception e)
         {
-            MessageBox.Show(e.Message, L.T("GPU-Selbsttest fehlgeschlagen"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(L.T("GPU-Selbsttest fehlgeschlagen") + ":\r\n" + e.Message, L.T("Selbsttest fehlgeschlagen"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
     }
