@@ -12,7 +12,7 @@ namespace NdiStabilizer
         private readonly object gate = new object();
         private Timer timer;
         private GpuMeter gpu;
-        private bool primed, failed;
+        private bool failed;
         private double? app, system, gpuLoad;
         private double lastCpu;
         private DateTime lastWall;
@@ -66,9 +66,9 @@ namespace NdiStabilizer
                     using (Process process = Process.GetCurrentProcess()) cpu = process.TotalProcessorTime.TotalSeconds;
                     long idle, kernel, user;
                     bool times = GetSystemTimes(out idle, out kernel, out user);
-                    app = primed ? Clamp(AppCpu(cpu - lastCpu, (wall - lastWall).TotalSeconds, Environment.ProcessorCount)) : (double?)null;
-                    system = primed && times && lastKernel != 0 ? Clamp(SystemCpu(idle - lastIdle, kernel - lastKernel, user - lastUser)) : (double?)null;
-                    lastCpu = cpu; lastWall = wall; primed = true;
+                    app = lastWall != default(DateTime) ? Clamp(AppCpu(cpu - lastCpu, (wall - lastWall).TotalSeconds, Environment.ProcessorCount)) : (double?)null;
+                    system = times && lastKernel != 0 ? Clamp(SystemCpu(idle - lastIdle, kernel - lastKernel, user - lastUser)) : (double?)null;
+                    lastCpu = cpu; lastWall = wall;
                     if (times) { lastIdle = idle; lastKernel = kernel; lastUser = user; } else lastKernel = 0;
                     failed = false;
                 }
