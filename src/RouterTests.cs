@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.Serialization.Json;
-using Reflection = System.Reflection.Assembly;
 
 static class RouterTests
 {

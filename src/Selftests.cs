@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Reflection;
 
 static class SelfTests
 {

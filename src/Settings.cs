@@ -1,7 +1,5 @@
 using System;
-using System.Runtime.Serialization.Json;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
