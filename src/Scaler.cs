@@ -60,7 +60,7 @@ static class ExactFrameCopy
 
     internal static bool CanCopy(ref Ndi.Video frame, int width, int height)
     {
-        if (frame.data == IntPtr.Zero || frame.fourCC != 1481787202 /* 'BGRX' */ || frame.width != width || frame.height != height || frame.stride < width * 4) return false;
+        if (frame.data == IntPtr.Zero || frame.fourCC != Ndi.FourCCBGRX || frame.width != width || frame.height != height || frame.stride < width * 4) return false;
         float aspect = frame.aspect > 0 ? frame.aspect : (float)frame.width / frame.height;
         return Engine.Fit(width, height, aspect) == new Rectangle(0, 0, width, height);
     }
@@ -83,7 +83,7 @@ sealed class CpuScaler : IFrameScaler
 {
     private readonly Bitmap canvas;
     private readonly Graphics graphics;
-    private System.Drawing.Imaging.BitmapData bits;
+    private BitmapData bits;
     public FrameBuffer Current { get; private set; }
     public string Description { get { return "CPU"; } }
     internal CpuScaler(int width, int height)
@@ -109,7 +109,7 @@ sealed class CpuScaler : IFrameScaler
         if (ExactFrameCopy.CanCopy(ref frame, canvas.Width, canvas.Height)) { ExactFrameCopy.Copy(ref frame, Current); return; }
         Unlock();
         using (var source = new Bitmap(frame.width, frame.height, frame.stride,
-            frame.fourCC == 1095911234 /* 'BGRA' */ ? PixelFormat.Format32bppArgb : PixelFormat.Format32bppRgb,
+            frame.fourCC == Ndi.FourCCBGRA ? PixelFormat.Format32bppArgb : PixelFormat.Format32bppRgb,
             frame.data))
         {
             float aspect = frame.aspect > 0 ? frame.aspect : (float)frame.width / frame.height;
