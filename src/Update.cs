@@ -193,7 +193,7 @@ internal static class UpdateChecker
             {
                 Version = CurrentVersion.ToString(4),
                 DownloadUrl = BaseUrl + file,
-                ReleaseNotesUrl = "https://www.torsavel.example/ndi-stabilizer/release-notes-" + version + ".html"
+                ReleaseNotesUrl = BaseUrl + "release-notes-" + version + ".html"
             };
             using (FileStream source = File.OpenRead(installerPath))
             using (SHA256 hasher = SHA256.Create())
