@@ -45,12 +45,10 @@ static class SelfTests
                 new KeyValuePair<string, double>("pid_1_luid_0x0_0x1_phys_0_eng_1_engtype_Copy", 40.0),
                 new KeyValuePair<string, double>("pid_1_luid_0x0_0x2_phys_0_eng_0_engtype_3D", 45.0)
             };
-            double? gpuLoad = GpuMeter.Aggregate(gpuSamples);
-            Check(gpuLoad.GetValueOrDefault() == 50.0 && gpuLoad.HasValue, "GPU pro Engine summieren, Maximum auswaehlen");
+            Check(GpuMeter.Aggregate(gpuSamples) == 50.0, "GPU pro Engine summieren, Maximum auswaehlen");
             Check(!GpuMeter.Aggregate(new List<KeyValuePair<string, double>>()).HasValue, "GPU fehlend ist nicht Nullprozent");
             gpuSamples.Add(new KeyValuePair<string, double>("pid_3_luid_0x0_0x1_phys_0_eng_0_engtype_3D", 90.0));
-            double? clampedGpu = GpuMeter.Aggregate(gpuSamples);
-            Check(clampedGpu.GetValueOrDefault() == 100.0 && clampedGpu.HasValue, "GPU begrenzen");
+            Check(GpuMeter.Aggregate(gpuSamples) == 100.0, "GPU begrenzen");
             // Resources and static UI resources must load unchanged.
             using (var iconStream = typeof(Program).Assembly.GetManifestResourceStream("AppIcon"))
             {

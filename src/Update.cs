@@ -233,8 +233,7 @@ internal static class UpdateTests
         string[] badVersions = { null, "0.6", "1.2.3.4\n", "-1.2.3.4", "1.2.3.x" };
         foreach (string badVersion in badVersions)
         {
-            string invalid = badVersion;
-            Reject(delegate { UpdateChecker.ParseVersion(invalid); }, "version");
+            Reject(delegate { UpdateChecker.ParseVersion(badVersion); }, "version");
         }
         Check(UpdateChecker.ValidateUrl("https://www.torsavel.example/ndi-stabilizer/latest.json").Host == "www.torsavel.example", "Update host");
         string[] badUrls = {
@@ -250,8 +249,7 @@ internal static class UpdateTests
         };
         foreach (string badUrl in badUrls)
         {
-            string invalid = badUrl;
-            Reject(delegate { UpdateChecker.ValidateUrl(invalid); }, "URL");
+            Reject(delegate { UpdateChecker.ValidateUrl(badUrl); }, "URL");
         }
         string json = "{\"version\":\"0.6.0.0\",\"downloadUrl\":\"https://www.torsavel.example/ndi-stabilizer/NDI-Signal-Stabilizer-Setup-0.6.exe\",\"releaseNotesUrl\":\"https://www.torsavel.example/ndi-stabilizer/release-notes-0.6.html\",\"sha256\":\"" + new string('a', 64) + "\"}";
         using (MemoryStream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
