@@ -151,7 +151,7 @@ namespace NdiStabilizer
             public Value Data;
         }
 
-        [StructLayoutAttribute(LayoutKind.Explicit, Size = 16)]
+        [StructLayout(LayoutKind.Explicit, Size = 16)]
         internal struct Value
         {
             [FieldOffset(0)] public uint Status;
